@@ -2,6 +2,7 @@ namespace TTres
 {
     using System;
     using System.Drawing;
+    using System.IO;
     using System.Windows.Forms;
 
     public partial class Form1 : Form
@@ -153,6 +154,72 @@ namespace TTres
                 @byte[2] = (byte) (@byte[2] ^ 0xff);
                 @byte[3] = (byte) (@byte[3] ^ 0xff);
             }
+        }
+
+        /// <summary>
+        /// Finds every mode in prefs.prop: two whole floats, width then height, within the boxes'
+        /// ranges, stored plain or complemented. Read lists them and fills the boxes with the first;
+        /// Patch (patch 1) writes the boxes' values into each and saves the file.
+        /// </summary>
+        private unsafe void processFile(int patch)
+        {
+            string text = "";
+            try
+            {
+                byte[] data = File.ReadAllBytes("prefs.prop");
+                byte[] mode = new byte[8];
+                fixed (byte* @byte = data)
+                {
+                    for (int i = 0; i <= (data.Length - 8); i++)
+                    {
+                        for (int isCompl = 0; isCompl < 2; isCompl++)
+                        {
+                            for (int j = 0; j < 8; j++)
+                            {
+                                mode[j] = (byte) (@byte[i + j] ^ (isCompl * 0xff));
+                            }
+                            float h = BitConverter.ToSingle(mode, 0);
+                            float v = BitConverter.ToSingle(mode, 4);
+                            if (!this.isRes(h, this.hValBox) || !this.isRes(v, this.vValBox))
+                            {
+                                continue;
+                            }
+                            if (patch == 1)
+                            {
+                                this.resToBytes((int) this.hValBox.Value, @byte + i, isCompl);
+                                this.resToBytes((int) this.vValBox.Value, (@byte + i) + 4, isCompl);
+                            }
+                            else if (text.Length == 0)
+                            {
+                                this.hValBox.Value = (decimal) h;
+                                this.vValBox.Value = (decimal) v;
+                            }
+                            text += string.Format("0x{0:X}: {1} x {2} ({3})\r\n", i, h, v, (isCompl == 1) ? "complemented" : "plain");
+                            i += 7;
+                            break;
+                        }
+                    }
+                }
+                if (text.Length == 0)
+                {
+                    text = "No video mode found in prefs.prop.";
+                }
+                else if (patch == 1)
+                {
+                    File.WriteAllBytes("prefs.prop", data);
+                    text += string.Format("Patched to {0} x {1}.", this.hValBox.Value, this.vValBox.Value);
+                }
+            }
+            catch (Exception exception)
+            {
+                text = "Cannot use prefs.prop: " + exception.Message;
+            }
+            this.infoBox.Text = text;
+        }
+
+        private bool isRes(float res, NumericUpDown box)
+        {
+            return (res == Math.Floor(res)) && (res >= (float) box.Minimum) && (res <= (float) box.Maximum);
         }
 
         private unsafe void patchIt_Click(object sender, EventArgs e)

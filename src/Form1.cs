@@ -21,7 +21,7 @@ namespace TTres
             this.InitializeComponent();
         }
 
-        protected unsafe override void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
@@ -222,7 +222,7 @@ namespace TTres
             return (res == Math.Floor(res)) && (res >= (float) box.Minimum) && (res <= (float) box.Maximum);
         }
 
-        private unsafe void patchIt_Click(object sender, EventArgs e)
+        private void patchIt_Click(object sender, EventArgs e)
         {
             this.processFile(1);
         }
